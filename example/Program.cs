@@ -63,24 +63,28 @@ var sprites = new List<TMP_SpriteAsset>();
 foreach (AssetBundle bundle in AssetBundle.GetAllLoadedAssetBundles())
 {
     UnityEngine.Object[] assets = bundle.LoadAllAssets<UnityEngine.Object>();
-    sprites.AddRange(assets.OfType<TMP_SpriteAsset>());
+    TMP_SpriteAsset[] bundleSprites = assets.OfType<TMP_SpriteAsset>().ToArray();
+    sprites.AddRange(bundleSprites);
     foreach (TMP_FontAsset font in assets.OfType<TMP_FontAsset>())
     {
         fonts.Add(font);
-        ShowText<TextMeshProUGUI>(bundle.name + " text", font, assets.OfType<TMP_SpriteAsset>().FirstOrDefault(), true);
+        ShowText<TextMeshProUGUI>(bundle.name + " text", font, bundleSprites.FirstOrDefault(), true);
     }
 }
 
+TMP_FontAsset firstFont = fonts.FirstOrDefault();
+TMP_SpriteAsset firstSprite = sprites.FirstOrDefault();
+
 // A text that stays inactive, which only the scene load reaches.
-ShowText<TextMeshPro>("Inactive text", fonts.FirstOrDefault(), null, false);
+ShowText<TextMeshPro>("Inactive text", firstFont, null, false);
 SceneManager.LoadScene("Level");
 
 var missionObject = new GameObject("MissionUI");
 missionObject.SetActive(false);
 MissionUI mission = missionObject.AddComponent<MissionUI>();
 mission.localizedFocusPrefixText = string.Empty;
-mission.Text = ShowText<TextMeshProUGUI>("Mission text", fonts.FirstOrDefault(), null, false);
-mission.emojiText = ShowText<TextMeshProUGUI>("Mission emoji text", fonts.FirstOrDefault(), sprites.FirstOrDefault(), false);
+mission.Text = ShowText<TextMeshProUGUI>("Mission text", firstFont, null, false);
+mission.emojiText = ShowText<TextMeshProUGUI>("Mission emoji text", firstFont, firstSprite, false);
 missionObject.SetActive(true);
 mission.MissionText("Find the extraction point", Color.white, Color.yellow, 3f);
 
@@ -88,7 +92,7 @@ shown.ForEach(Print);
 Console.WriteLine($"Mission text shown: '{mission.Text.text}'");
 
 UnityEngine.Object.Destroy(plugin);
-ShowText<TextMeshProUGUI>("Text after unload", fonts.FirstOrDefault(), sprites.FirstOrDefault(), true);
+ShowText<TextMeshProUGUI>("Text after unload", firstFont, firstSprite, true);
 Print(shown[^1]);
 return 0;
 
